@@ -1,0 +1,16 @@
+namespace SelsaRen.UnitTest.Cli.Interfaces
+{
+    public interface IOutputProvider
+    {
+        /// <summary>
+        /// Shown only with the /verbose switch.
+        /// </summary>
+        void Verbose(string message);
+
+        void Debug(string message);
+
+        void Error(string message);
+
+        bool SaveToFile(string ReportFileName, string data);
+    }
+}

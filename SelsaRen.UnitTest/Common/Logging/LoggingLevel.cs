@@ -1,0 +1,8 @@
+namespace SelsaRen.Common.Logging
+{
+    public enum LoggingLevel
+    {
+        None,
+        Verbose
+    }
+}
