@@ -192,11 +192,15 @@ namespace SelsaRen.UnitTest.Cli.Implementation
                     else
                     {
                         // The extension check is case-sensitive. For .sql, the XML is turned into
-                        // a script using a connection to the tested server.
+                        // a script using a connection to the tested server; .txt takes the text report.
                         if (".sql" == Path.GetExtension(config.ReportFileName))
                         {
                             SqlConnection oConn = new SqlConnection(connectionString);
                             xmler = ((DatabaseTestsManager)databaseTestsManager).CreateSQLScript(xmler, oConn);
+                        }
+                        else if (".txt" == Path.GetExtension(config.ReportFileName))
+                        {
+                            xmler = stringReport;
                         }
 
                         if (!outputProvider.SaveToFile(config.ReportFileName, xmler))
