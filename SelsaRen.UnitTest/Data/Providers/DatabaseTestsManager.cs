@@ -176,14 +176,13 @@ namespace SelsaRen.UnitTest.Data.Providers
             var loadResult = LoadDatabase(server, databaseName);
             if (!loadResult.Success)
             {
-                return new OperationResult<string> { ErrorCode = loadResult.ErrorCode, Message = loadResult.Message, Data = loadResult.Message };
+                return Failure(loadResult.ErrorCode, loadResult.Message);
             }
 
             var names = loadResult.Data.TestClasses.Select(c => c.Name).Where(n => className == null || n == className).ToList();
             if (className != null && names.Count == 0)
             {
-                var message = string.Format("Test class '{0}' not found", className);
-                return new OperationResult<string> { ErrorCode = ErrorCode.TestClassNotFound, Message = message, Data = message };
+                return Failure(ErrorCode.TestClassNotFound, string.Format("Test class '{0}' not found", className));
             }
 
             return Maintain(server, databaseName, c => names.ForEach(n => m_dataProvider.DropClass(c, n)), "Removed test classes: " + string.Join(", ", names));
@@ -207,13 +206,17 @@ namespace SelsaRen.UnitTest.Data.Providers
         }
 
         /// <summary>
-        /// Logs the exception and returns its text, in Message and in Data.
+        /// The message, with the logged exception's text when there is one, in Message and in Data.
         /// </summary>
-        private static OperationResult<string> Failure(ErrorCode errorCode, string message, Exception ex)
+        private static OperationResult<string> Failure(ErrorCode errorCode, string message, Exception ex = null)
         {
-            LogHelper.LogException(message + ". ", ex);
-            var sqlException = ex as SqlException;
-            message = string.Format("{0}. {1}", message, sqlException != null && sqlException.Errors.Count > 0 ? sqlException.Errors[0].Message : ex.Message);
+            if (ex != null)
+            {
+                LogHelper.LogException(message + ". ", ex);
+                var sqlException = ex as SqlException;
+                message = string.Format("{0}. {1}", message, sqlException != null && sqlException.Errors.Count > 0 ? sqlException.Errors[0].Message : ex.Message);
+            }
+
             return new OperationResult<string> { ErrorCode = errorCode, Message = message, Data = message };
         }
 
