@@ -107,7 +107,7 @@ namespace SelsaRen.UnitTest.Tests
         public void SavesReport(string file, int code, string text, string report)
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var path = Path.Combine(folder, file);
+            var path = file == "r.txt" ? file : Path.Combine(folder, file);
             Directory.CreateDirectory(folder);
             Assert.Contains(text, Run(code, "Sample", (file == "r.txt" ? "/or:" : "/outreport:") + path));
             Assert.Equal(report != null, File.Exists(path));

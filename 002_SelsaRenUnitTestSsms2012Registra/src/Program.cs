@@ -301,7 +301,7 @@ namespace SelsaRen.UnitTest.Ssms2012Registrator
                             if (matches.Value.Contains(s_xmlFilePathPkgdef))
                             {
                                 //remove pkg def
-                                string packageDefSearchPath = matches.Value.Replace(";" + s_xmlFilePathPkgdef, string.Empty);
+                                string packageDefSearchPath = Regex.Replace(matches.Value, ";" + Regex.Escape(s_xmlFilePathPkgdef) + "(?=[;\"])", string.Empty);
 
                                 var sw = new StreamWriter(registerLocation, false);
                                 sw.Write(textFile.Replace(matches.Value, packageDefSearchPath));

@@ -41,24 +41,23 @@ namespace SelsaRen.UnitTest.Cli.Implementation
         }
 
         /// <summary>
-        /// Returns false rather than throwing when saving fails. An existing file is deleted before
-        /// the extension check, so an unsupported extension still removes any old file at that
-        /// path.
+        /// Returns false rather than throwing when saving fails. An existing file is deleted only
+        /// after the extension check, so an unsupported extension leaves any old file at that path.
         /// </summary>
         public bool SaveToFile(string ReportFileName, string data)
         {
             try
             {
-                if (File.Exists(ReportFileName))
-                {
-                    File.Delete(ReportFileName);
-                }
-
                 if (!this.CheckExtension(Path.GetExtension(ReportFileName)))
                 {
                     this.Debug(string.Format("Failed to save report file"));
                     this.Debug(string.Format("Invalid argument for /outreport switch. SelsaRen Unit Test only supports exporting to xml, sql and txt file format"));
                     return false;
+                }
+
+                if (File.Exists(ReportFileName))
+                {
+                    File.Delete(ReportFileName);
                 }
 
                 // Overwrites the file with the report text; for a .sql target the caller has

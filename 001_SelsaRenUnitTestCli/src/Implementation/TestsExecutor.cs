@@ -182,9 +182,8 @@ namespace SelsaRen.UnitTest.Cli.Implementation
                 }
                 if (!string.IsNullOrEmpty(config.ReportFileName))
                 {
-                    // A bare file name has an empty directory name, and Directory.Exists("") is
-                    // false, so that case is rejected here.
-                    if (!Directory.Exists(Path.GetDirectoryName(config.ReportFileName)))
+                    // A bare file name is taken from the current folder.
+                    if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(config.ReportFileName))))
                     {
                         outputProvider.Debug("Given path to the /or switch doesn't exist");
                         return (int)ErrorCode.CommandLineSyntaxError;
