@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom;
 using System.IO;
 using SelsaRen.UnitTest.Cli.Interfaces;
 using SelsaRen.UnitTest.Data.Generic;
@@ -44,27 +43,27 @@ namespace SelsaRen.UnitTest.Cli.Implementation
         /// Returns false rather than throwing when saving fails. An existing file is deleted only
         /// after the extension check, so an unsupported extension leaves any old file at that path.
         /// </summary>
-        public bool SaveToFile(string ReportFileName, string data)
+        public bool SaveToFile(string reportFileName, string data)
         {
             try
             {
-                if (!this.CheckExtension(Path.GetExtension(ReportFileName)))
+                if (!this.CheckExtension(Path.GetExtension(reportFileName)))
                 {
-                    this.Debug(string.Format("Failed to save report file"));
-                    this.Debug(string.Format("Invalid argument for /outreport switch. SelsaRen Unit Test only supports exporting to xml, sql and txt file format"));
+                    this.Debug("Failed to save report file");
+                    this.Debug("Invalid argument for /outreport switch. SelsaRen Unit Test only supports exporting to xml, sql and txt file format");
                     return false;
                 }
 
-                if (File.Exists(ReportFileName))
+                if (File.Exists(reportFileName))
                 {
-                    File.Delete(ReportFileName);
+                    File.Delete(reportFileName);
                 }
 
                 // Overwrites the file with the report text; for a .sql target the caller has
                 // already converted the XML into a script.
-                File.WriteAllText(ReportFileName, data);
+                File.WriteAllText(reportFileName, data);
 
-                var ext = Path.GetExtension(ReportFileName);
+                var ext = Path.GetExtension(reportFileName);
 
                 switch (ext)
                 {
@@ -96,12 +95,12 @@ namespace SelsaRen.UnitTest.Cli.Implementation
         /// The comparison is case-sensitive, so ".XML" is rejected. All dots are stripped, which
         /// means "x.ml" would also be accepted.
         /// </summary>
-        public bool CheckExtension(string ex)
+        public bool CheckExtension(string extension)
         {
-            if (ex != null)
+            if (extension != null)
             {
-                ex = ex.Replace(".", "");
-                if (ex == "xml" || ex == "sql" || ex == "txt")
+                extension = extension.Replace(".", "");
+                if (extension == "xml" || extension == "sql" || extension == "txt")
                 {
                    return true;                 
                 }

@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom;
 using System.Data.SqlClient;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -30,7 +29,7 @@ namespace SelsaRen.UnitTest.Cli.Implementation
         }
 
         /// <summary>
-        /// Returns a numeric exit code: an ErrorCode value, or the literal 111 when the requested
+        /// Returns a numeric exit code, an ErrorCode value; TestClassNotFound when the requested
         /// test class is missing.
         /// </summary>
         public static int ExecuteWithCode(IOutputProvider outputProvider, Config config, IDatabaseTestsManager databaseTestsManager)
@@ -67,14 +66,14 @@ namespace SelsaRen.UnitTest.Cli.Implementation
             else
             {
                 // The class name match is exact and case-sensitive.
-                var requredTestClass = databaseObject.TestClasses.Where(c => c.Name.Equals(config.TestClass)).FirstOrDefault();
-                if (requredTestClass == null)
+                var requiredTestClass = databaseObject.TestClasses.Where(c => c.Name.Equals(config.TestClass)).FirstOrDefault();
+                if (requiredTestClass == null)
                 {
                     outputProvider.Error(string.Format("Test class '{0}' not found", config.TestClass));
-                    return 111;
+                    return (int)ErrorCode.TestClassNotFound;
                 }
 
-                testClassesToRun = new TestClassObject[] { requredTestClass };
+                testClassesToRun = new TestClassObject[] { requiredTestClass };
             }
 
             var testMasks = ConvertToTestMasks(config.Tests);
@@ -105,27 +104,25 @@ namespace SelsaRen.UnitTest.Cli.Implementation
             UnitTestsOptions.Load();
             databaseTestsManager.Threshold = UnitTestsOptions.Instance.Threshold;
             var execResult = databaseTestsManager.ExecuteTests(testsToRun.ToArray());
-            var xmler = execResult.Data;
+            var reportData = execResult.Data;
 
             // On failure, Data holds the error text instead of the XML results.
             if (!execResult.Success)
             {
-                outputProvider.Error(xmler);
+                outputProvider.Error(reportData);
                 return (int)execResult.ErrorCode;
             }
 
-            var executionResult = string.Empty;
-            var doc = new XDocument();
             using (var stringReader = new StringReader(execResult.Data))
             {
-                doc = XDocument.Load(stringReader);
+                var doc = XDocument.Load(stringReader);
 
                 // Expects a root element with a testsuites child carrying result, errors, failures
                 // and tests attributes. A missing one throws a NullReferenceException, and
                 // int.Parse throws on non-numeric values.
                 var testSuitesElement = doc.Root.Element("testsuites");
 
-                executionResult = testSuitesElement.Attribute("result").Value;
+                var executionResult = testSuitesElement.Attribute("result").Value;
                 var numberOfErrors = int.Parse(testSuitesElement.Attribute("errors").Value);
                 var numberOfFailures = int.Parse(testSuitesElement.Attribute("failures").Value);
                 var numberOfTests = int.Parse(testSuitesElement.Attribute("tests").Value);
@@ -137,46 +134,41 @@ namespace SelsaRen.UnitTest.Cli.Implementation
                 TestsOutputProcessor.Threshold = databaseTestsManager.Threshold;
                 TestsOutputProcessor.SuccessRatio = successRatio;
                 TestsOutputProcessor.FailsRatio = failsRatio;
-                var stringReport = TestsOutputProcessor.ConvertToText(xmler);
+                var stringReport = TestsOutputProcessor.ConvertToText(reportData);
                 outputProvider.Debug(stringReport);
 
                 if (config.ToDatabase == true)
                 {
-                    var ConnectionString = string.Empty;
-                    var Server = "(local)";
+                    var exportServer = Config.DEFAULT_SERVER_NAME;
                     if (!string.IsNullOrEmpty(config.ExportServer))
                     {
-                        Server = config.ExportServer;
+                        exportServer = config.ExportServer;
                     }
-                    var DatabaseName = config.ExportDatabase;
-                    var Login = string.Empty;
-                    var Password = string.Empty;
+                    var exportDatabaseName = config.ExportDatabase;
 
                     // The export database name is not placed in the connection string; it is
                     // passed separately to CreateInfoInOutputDatabase.
-                    var exportBuilder = new SqlConnectionStringBuilder() { DataSource = Server };
+                    var exportBuilder = new SqlConnectionStringBuilder() { DataSource = exportServer };
                     if (!string.IsNullOrEmpty(config.ExportUser))
                     {
-                        Login = config.ExportUser;
-                        Password = config.ExportPassword;
-                        exportBuilder.UserID = Login;
-                        exportBuilder.Password = Password ?? string.Empty;
+                        exportBuilder.UserID = config.ExportUser;
+                        exportBuilder.Password = config.ExportPassword ?? string.Empty;
                     }
                     else
                     {
                         exportBuilder.IntegratedSecurity = true;
                     }
-                    ConnectionString = exportBuilder.ToString();
+                    var exportConnectionString = exportBuilder.ToString();
 
                     // The cast assumes the concrete DatabaseTestsManager; any other implementation
                     // throws InvalidCastException.
-                    if (((DatabaseTestsManager)databaseTestsManager).CreateInfoInOutputDatabase(DatabaseName, ConnectionString, execResult.Data) == true)
+                    if (((DatabaseTestsManager)databaseTestsManager).CreateInfoInOutputDatabase(exportDatabaseName, exportConnectionString, execResult.Data) == true)
                     {
-                        outputProvider.Debug("Export to output database " + DatabaseName + " is successfully finished");
+                        outputProvider.Debug("Export to output database " + exportDatabaseName + " is successfully finished");
                     }
                     else
                     {
-                        outputProvider.Debug("Export to output database " + DatabaseName + " has failed");
+                        outputProvider.Debug("Export to output database " + exportDatabaseName + " has failed");
                         return (int)ErrorCode.ExportingError;
                     }
                 }
@@ -195,14 +187,14 @@ namespace SelsaRen.UnitTest.Cli.Implementation
                         if (".sql" == Path.GetExtension(config.ReportFileName))
                         {
                             SqlConnection oConn = new SqlConnection(connectionString);
-                            xmler = ((DatabaseTestsManager)databaseTestsManager).CreateSQLScript(xmler, oConn);
+                            reportData = ((DatabaseTestsManager)databaseTestsManager).CreateSQLScript(reportData, oConn);
                         }
                         else if (".txt" == Path.GetExtension(config.ReportFileName))
                         {
-                            xmler = stringReport;
+                            reportData = stringReport;
                         }
 
-                        if (!outputProvider.SaveToFile(config.ReportFileName, xmler))
+                        if (!outputProvider.SaveToFile(config.ReportFileName, reportData))
                             return (int)ErrorCode.ExportingError;
                     }
                 }

@@ -11,6 +11,6 @@ namespace SelsaRen.UnitTest.Cli.Interfaces
 
         void Error(string message);
 
-        bool SaveToFile(string ReportFileName, string data);
+        bool SaveToFile(string reportFileName, string data);
     }
 }
