@@ -158,23 +158,22 @@ namespace SelsaRen.UnitTest.Ssms2012Registrator
         {
             try
             {
-                string registerLocation = string.Empty;
                 // A null install folder from a missing registry key makes Path.Combine throw, so
                 // this version is logged and skipped.
-                registerLocation = Path.Combine(GetSSMSInstallLocation(ssmsVersion), "ssms.pkgdef");
+                string registerLocation = Path.Combine(GetSSMSInstallLocation(ssmsVersion), "ssms.pkgdef");
                 var sr = new StreamReader(registerLocation, true);
                 string textFile = sr.ReadToEnd();
                 sr.Close();
                 Regex regex = new Regex("\"PkgDefSearchPath\" *= *\"[^\"]*\"");
-                Match matches = regex.Match(textFile);
+                Match match = regex.Match(textFile);
                 // The current executable folder is already in the search path. Rebuild the list so
                 // SelsaRen entries are de-duplicated by folder name and sorted. Otherwise fall
                 // through and append this folder.
-                if (matches.Value.Contains(s_xmlFilePathPkgdef))
+                if (match.Value.Contains(s_xmlFilePathPkgdef))
                 {
                     // Strips the key, every '=' and every quote, then splits on ';'. For example,
                     // "A;;B" yields ["A", "B"].
-                    string[] values = matches.Value.Replace("\"PkgDefSearchPath\"", "")
+                    string[] values = match.Value.Replace("\"PkgDefSearchPath\"", "")
                         .Replace("=", string.Empty)
                         .Replace("\"", string.Empty)
                         .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -230,17 +229,17 @@ namespace SelsaRen.UnitTest.Ssms2012Registrator
                     // the matched text.
                     using (FileStream fs = File.Create(registerLocation))
                     {
-                        byte[] text = new UTF8Encoding(true).GetBytes(textFile.Replace(matches.Value, packageDefSearchPath));
+                        byte[] text = new UTF8Encoding(true).GetBytes(textFile.Replace(match.Value, packageDefSearchPath));
                         fs.Write(text, 0, text.Length);
                     }
                     return;
                 }
 
                 // add to pkgdef file location
-                string packageDefSearchPath2 = matches.Value.Substring(0, matches.Length - 1) + ";" + s_xmlFilePathPkgdef + "\"";
+                string appendedSearchPath = match.Value.Substring(0, match.Length - 1) + ";" + s_xmlFilePathPkgdef + "\"";
                 using (FileStream fs = File.Create(registerLocation))
                 {
-                    byte[] text = new UTF8Encoding(true).GetBytes(textFile.Replace(matches.Value, packageDefSearchPath2));
+                    byte[] text = new UTF8Encoding(true).GetBytes(textFile.Replace(match.Value, appendedSearchPath));
                     fs.Write(text, 0, text.Length);
                 }
             }
@@ -256,12 +255,12 @@ namespace SelsaRen.UnitTest.Ssms2012Registrator
             {
                 // Per-user configuration key for one major version, for example "11.0_Config".
                 var baseRegKeyPath = $"Software\\Microsoft\\SQL Server Management Studio\\{ssmsVersionNumber}.0_Config";
-                var regKeyStatus = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
-                var regKeyStatusInstall = regKeyStatus.OpenSubKey(baseRegKeyPath);
+                var currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
+                var configKey = currentUserKey.OpenSubKey(baseRegKeyPath);
 
-                if (regKeyStatusInstall != null)
+                if (configKey != null)
                 {
-                    object ssmsPath = regKeyStatusInstall.GetValue("InstallDir");
+                    object ssmsPath = configKey.GetValue("InstallDir");
 
                     if (ssmsPath != null)
                     {
@@ -283,28 +282,26 @@ namespace SelsaRen.UnitTest.Ssms2012Registrator
         {
             try
             {
-                string registerLocation = string.Empty;
-                string ssmsLocation = string.Empty;
                 foreach (var item in new[] { 11, 12 })
                 {
-                    ssmsLocation = GetSSMSInstallLocation(item);
+                    string ssmsLocation = GetSSMSInstallLocation(item);
                     if (!string.IsNullOrEmpty(ssmsLocation))
                     {
-                        registerLocation = Path.Combine(ssmsLocation, "ssms.pkgdef");
+                        string registerLocation = Path.Combine(ssmsLocation, "ssms.pkgdef");
                         if (File.Exists(registerLocation))
                         {
                             var sr = new StreamReader(registerLocation, true);
                             string textFile = sr.ReadToEnd();
                             sr.Close();
                             Regex regex = new Regex("\"PkgDefSearchPath\" *= *\"[^\"]*\"");
-                            Match matches = regex.Match(textFile);
-                            if (matches.Value.Contains(s_xmlFilePathPkgdef))
+                            Match match = regex.Match(textFile);
+                            if (match.Value.Contains(s_xmlFilePathPkgdef))
                             {
                                 //remove pkg def
-                                string packageDefSearchPath = Regex.Replace(matches.Value, ";" + Regex.Escape(s_xmlFilePathPkgdef) + "(?=[;\"])", string.Empty);
+                                string packageDefSearchPath = Regex.Replace(match.Value, ";" + Regex.Escape(s_xmlFilePathPkgdef) + "(?=[;\"])", string.Empty);
 
                                 var sw = new StreamWriter(registerLocation, false);
-                                sw.Write(textFile.Replace(matches.Value, packageDefSearchPath));
+                                sw.Write(textFile.Replace(match.Value, packageDefSearchPath));
                                 sw.Close();
                             }
                         }
